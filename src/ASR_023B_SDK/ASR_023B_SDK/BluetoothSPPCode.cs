@@ -23,7 +23,7 @@ namespace ASR_023B_SDK
         public delegate void WhenDeviceIsConnected(bool isConnected);
 
         //设备连接成功后，根据设备MAC创建对象并返回============
-        private BluetoothDevice CurrentDevice { get; set; }
+        private Windows.Devices.Bluetooth.BluetoothDevice CurrentDevice { get; set; }
 
         //当前连接的MAC地址
         private DeviceWatcher deviceWatcher = null;        
@@ -71,7 +71,7 @@ namespace ASR_023B_SDK
         {
             // 定义搜索条件
             string[] requestedProperties = { "System.Devices.Aep.DeviceAddress", "System.Devices.Aep.IsConnected" };
-            deviceWatcher = DeviceInformation.CreateWatcher(BluetoothDevice.GetDeviceSelectorFromPairingState(false), requestedProperties, DeviceInformationKind.AssociationEndpoint);
+            deviceWatcher = DeviceInformation.CreateWatcher(Windows.Devices.Bluetooth.BluetoothDevice.GetDeviceSelectorFromPairingState(false), requestedProperties, DeviceInformationKind.AssociationEndpoint);
 
             Devices.Clear();
             // Register event handlers before starting the watcher.
@@ -166,7 +166,7 @@ namespace ASR_023B_SDK
             {
                 //https://docs.microsoft.com/en-us/windows/uwp/devices-sensors/connect-to-an-external-device
                 //通过BT-SPP端口，获取BluetoothDevice对象实例                
-                BluetoothDevice.FromIdAsync(deviceId).Completed = async (asyncInfo, asyncStatus) =>
+                Windows.Devices.Bluetooth.BluetoothDevice.FromIdAsync(deviceId).Completed = async (asyncInfo, asyncStatus) =>
                 {
                     if (asyncStatus == AsyncStatus.Completed)
                     {
@@ -174,7 +174,7 @@ namespace ASR_023B_SDK
                         CurrentDevice = asyncInfo.GetResults();
                         CurrentDeviceName = CurrentDevice.Name;
 
-                        RfcommDeviceServicesResult rfcommServices = await ((BluetoothDevice)CurrentDevice).GetRfcommServicesAsync(BluetoothCacheMode.Uncached);
+                        RfcommDeviceServicesResult rfcommServices = await ((Windows.Devices.Bluetooth.BluetoothDevice)CurrentDevice).GetRfcommServicesAsync(BluetoothCacheMode.Uncached);
 
                         //连接已知的蓝牙SPP端口UUID，SPP使用的端口
                         if (rfcommServices.Services.Count > 0)

@@ -225,6 +225,38 @@ namespace ASR_023B_SDK
 
         }
 
+        public void DisconnectDevice()
+        {
+            if (CurrentReadCharacteristic != null)
+            {
+                CurrentReadCharacteristic.ValueChanged -= Characteristic_ValueChanged;
+            }
+
+            if (CurrentService != null)
+            {
+                CurrentService.Dispose();
+                CurrentService = null;
+            }
+
+            if (CurrentDevice != null)
+            {
+                CurrentDevice.ConnectionStatusChanged -= CurrentDevice_ConnectionStatusChanged;
+                CurrentDevice.Dispose();
+                CurrentDevice = null;
+            }
+
+            CurrentReadCharacteristic = null;
+            CurrentWriteCharacteristic = null;
+            CurrentNotifyCharacteristic = null;
+            isConnecting = false;
+            CurrentDeviceMAC = "";
+
+            if (whenDeviceIsConnected != null)
+            {
+                whenDeviceIsConnected(false);
+            }
+        }
+
         private void CurrentDevice_ConnectionStatusChanged(BluetoothLEDevice sender, object args)
         {
             if (sender.ConnectionStatus == BluetoothConnectionStatus.Disconnected && CurrentDevice != null)
