@@ -25,6 +25,11 @@ namespace ASR_023B_SDK
         }
 
 
+        static Log()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         static EncodeMode encodeMode;
         public static EncodeMode Encode
         {
@@ -70,7 +75,7 @@ namespace ASR_023B_SDK
 
         public static void Info(string msg, Exception ex = null)
         {
-            WriteLog(LogMode.Info, msg);
+            WriteLog(LogMode.Info, msg, ex);
         }
 
         public static void Warning(string msg)
@@ -97,7 +102,7 @@ namespace ASR_023B_SDK
                     Directory.CreateDirectory(logFolder);
 
                     //ファイル名の決定
-                    logPath = logFolder + "\\" + logFile + now.ToString("dd") + ".log";
+                    logPath = Path.Combine(logFolder, logFile + now.ToString("dd") + ".log");
 
                     //Log.logファイルは日付が分からないので、書き込み日時を確認する 
                     if (File.Exists(logPath))
