@@ -14,6 +14,7 @@ namespace ASR_023B_SDK.Tests
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             string day = DateTime.Now.ToString("dd");
             Exception ex = new InvalidOperationException("boom");
+            string defaultFolder = Log.LogFolder;
             Log.LogFolder = folder;
             try
             {
@@ -36,7 +37,7 @@ namespace ASR_023B_SDK.Tests
             }
             finally
             {
-                Log.LogFolder = AppDomain.CurrentDomain.BaseDirectory + "Log";
+                Log.LogFolder = defaultFolder;
                 Log.LogFile = "Log";
                 Log.LogLevel = Log.LogMode.Debug;
                 Log.Encode = Log.EncodeMode.SJIS;
