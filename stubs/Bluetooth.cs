@@ -37,12 +37,13 @@ namespace Windows.Devices.Bluetooth
             return "BluetoothLE Paired=" + pairingState;
         }
 
-        // Throws when no LE device with that id is in range
+        // Fails on what is no device id; gives null when no LE device with that id is in range
         public static IAsyncOperation<BluetoothLEDevice> FromIdAsync(string deviceId)
         {
-            Scanner scanner = Scanner.Find(deviceId, true) ?? throw new ArgumentException("Device not found: " + deviceId);
-            BluetoothLEDevice device = new BluetoothLEDevice(scanner);
-            scanner.Attach(device);
+            if (!Guid.TryParse(deviceId, out _)) return new AsyncOperation<BluetoothLEDevice>(new ArgumentException("Not a device id: " + deviceId));
+            Scanner scanner = Scanner.Find(deviceId, true);
+            BluetoothLEDevice device = scanner == null ? null : new BluetoothLEDevice(scanner);
+            scanner?.Attach(device);
             return new AsyncOperation<BluetoothLEDevice>(device);
         }
 
@@ -92,11 +93,12 @@ namespace Windows.Devices.Bluetooth
             return "Bluetooth Paired=" + pairingState;
         }
 
-        // Throws when no classic device with that id is in range
+        // Fails on what is no device id; gives null when no classic device with that id is in range
         public static IAsyncOperation<BluetoothDevice> FromIdAsync(string deviceId)
         {
-            Scanner scanner = Scanner.Find(deviceId, false) ?? throw new ArgumentException("Device not found: " + deviceId);
-            return new AsyncOperation<BluetoothDevice>(new BluetoothDevice(scanner));
+            if (!Guid.TryParse(deviceId, out _)) return new AsyncOperation<BluetoothDevice>(new ArgumentException("Not a device id: " + deviceId));
+            Scanner scanner = Scanner.Find(deviceId, false);
+            return new AsyncOperation<BluetoothDevice>(scanner == null ? null : new BluetoothDevice(scanner));
         }
 
         public string Name => scanner.Name;

@@ -1,5 +1,6 @@
 // Stand-in for the Windows Runtime's Windows.Foundation (asynchronous operations, typed events),
 // which does not run off Windows: only what the SDK calls.
+using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
@@ -39,6 +40,10 @@ namespace Windows.Foundation
         }
 
         internal AsyncOperation(TResult result) : this(Task.FromResult(result))
+        {
+        }
+
+        internal AsyncOperation(Exception error) : this(Task.FromException<TResult>(error))
         {
         }
 

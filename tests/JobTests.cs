@@ -101,8 +101,13 @@ namespace ASR_023B_SDK.Tests
         [InlineData(Types.BluetoothType.BluetoothSPP)]
         public void ConnectAndDisconnectReportTheLink(Types.BluetoothType type)
         {
-            finger.Connect(new BluetoothDevice { DeviceID = "not in range", DeviceName = "ASR-023B-00", DeviceBluetoothType = type });
-            Assert.False(Next(connected));
+            // What is no device id, and an id that no scanner in range has, fail each time they are tried
+            string absent = Guid.NewGuid().ToString();
+            foreach (string id in new[] { "not a device id", "not a device id", absent, absent })
+            {
+                finger.Connect(new BluetoothDevice { DeviceID = id, DeviceName = "ASR-023B-00", DeviceBluetoothType = type });
+                Assert.False(Next(connected));
+            }
 
             Scanner scanner = Connect(type);
             finger.Disconnect();
@@ -112,7 +117,12 @@ namespace ASR_023B_SDK.Tests
 
             finger.Connect(finger.GetBluetoothDevice());
             Until(true);
-            scanner.GoOutOfRange();
+            Scanner other = InRange("ASR-023B-02", type);
+            finger.Connect(new BluetoothDevice { DeviceID = other.Id, DeviceName = other.Name, DeviceBluetoothType = type });
+            Until(true);
+            finger.SendData(Encoding.ASCII.GetBytes("%%FIRM-VER"));
+            Assert.Equal(new[] { "%%FIRM-VER" }, other.Commands);
+            other.GoOutOfRange();
             Until(false);
         }
 

@@ -172,13 +172,23 @@ namespace ASR_023B_SDK
 
             if (CurrentDevice != null)
             {
+                CurrentDevice.ConnectionStatusChanged -= CurrentDevice_ConnectionStatusChanged;
                 CurrentDevice.Dispose();
+                CurrentDevice = null;
             }
 
             if (CurrentService != null)
             {
                 CurrentService.Dispose();
+                CurrentService = null;
             }
+
+            if (CurrentReadCharacteristic != null)
+            {
+                CurrentReadCharacteristic.ValueChanged -= Characteristic_ValueChanged;
+            }
+            CurrentReadCharacteristic = null;
+            CurrentWriteCharacteristic = null;
 
 
             System.Threading.Thread.Sleep(200);
@@ -190,7 +200,7 @@ namespace ASR_023B_SDK
             {
                 BluetoothLEDevice.FromIdAsync(deviceId).Completed = async (asyncInfo, asyncStatus) =>
                 {
-                    if (asyncStatus == AsyncStatus.Completed)
+                    if (asyncStatus == AsyncStatus.Completed && asyncInfo.GetResults() != null)
                     {
                         CurrentDevice = asyncInfo.GetResults();
                         CurrentDeviceName = CurrentDevice.Name;
@@ -201,6 +211,8 @@ namespace ASR_023B_SDK
                     }
                     else
                     {
+                        isConnecting = false;
+                        CurrentDeviceMAC = "";
                         if (whenDeviceIsConnected != null)
                         {
                             whenDeviceIsConnected(false);
@@ -212,6 +224,8 @@ namespace ASR_023B_SDK
             }
             catch (Exception e)
             {
+                isConnecting = false;
+                CurrentDeviceMAC = "";
                 string msg = "BLE: No device found" + e.ToString();
                 Log.Error(msg);
 
@@ -299,7 +313,6 @@ namespace ASR_023B_SDK
                             {
                                 asyncLock = true;
                                 GetCurrentWriteCharacteristic();
-                                GetCurrentReadCharacteristic();
                             }
                         }
                         else
@@ -329,6 +342,8 @@ namespace ASR_023B_SDK
                 }
                 else
                 {
+                    isConnecting = false;
+                    CurrentDeviceMAC = "";
                     if (whenDeviceIsConnected != null)
                     {
                         whenDeviceIsConnected(false);
@@ -352,7 +367,7 @@ namespace ASR_023B_SDK
                     if (result.Characteristics.Count > 0)
                     {
                         CurrentWriteCharacteristic = result.Characteristics[CHARACTERISTIC_INDEX];
-                       
+                        GetCurrentReadCharacteristic();
                     }
                     else
                     {
@@ -367,6 +382,8 @@ namespace ASR_023B_SDK
                 }
                 else
                 {
+                    isConnecting = false;
+                    CurrentDeviceMAC = "";
                     if (whenDeviceIsConnected != null)
                     {
                         whenDeviceIsConnected(false);
@@ -389,8 +406,7 @@ namespace ASR_023B_SDK
                         CurrentReadCharacteristic = result.Characteristics[CHARACTERISTIC_INDEX];
                         CurrentReadCharacteristic.ProtectionLevel = GattProtectionLevel.Plain;
                         CurrentReadCharacteristic.ValueChanged += Characteristic_ValueChanged;
-                        await EnableNotifications(CurrentReadCharacteristic);
-                        if (CurrentReadCharacteristic != null && CurrentWriteCharacteristic != null)
+                        if (await EnableNotifications(CurrentReadCharacteristic) && CurrentReadCharacteristic != null && CurrentWriteCharacteristic != null)
                         {
                             StopBleDeviceWatcher();
                             if (whenDeviceIsConnected != null)
@@ -414,6 +430,8 @@ namespace ASR_023B_SDK
                 }
                 else
                 {
+                    isConnecting = false;
+                    CurrentDeviceMAC = "";
                     if (whenDeviceIsConnected != null)
                     {
                         whenDeviceIsConnected(false);
@@ -423,8 +441,9 @@ namespace ASR_023B_SDK
             };
         }
 
-        private async Task EnableNotifications(GattCharacteristic characteristic)
+        private async Task<bool> EnableNotifications(GattCharacteristic characteristic)
         {
+            TaskCompletionSource<bool> enabled = new TaskCompletionSource<bool>();
             characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(CHARACTERISTIC_NOTIFICATION_TYPE).Completed = async (asyncInfo, asyncStatus) =>
               {
                   if (asyncStatus == AsyncStatus.Completed)
@@ -434,20 +453,33 @@ namespace ASR_023B_SDK
                       {
                           if (CurrentNotifyCharacteristic != null  && !asyncLock)
                           {
-                              await EnableNotifications(CurrentNotifyCharacteristic);
+                              status = await EnableNotifications(CurrentNotifyCharacteristic) ? GattCommunicationStatus.Success : status;
                           }
                       }
                       asyncLock = false;
+                      if (status != GattCommunicationStatus.Success)
+                      {
+                          isConnecting = false;
+                          CurrentDeviceMAC = "";
+                          if (whenDeviceIsConnected != null)
+                          {
+                              whenDeviceIsConnected(false);
+                          }
+                      }
+                      enabled.SetResult(status == GattCommunicationStatus.Success);
                   }
                   else
                   {
+                      isConnecting = false;
+                      CurrentDeviceMAC = "";
                       if (whenDeviceIsConnected != null)
                       {
                           whenDeviceIsConnected(false);
                       }
+                      enabled.SetResult(false);
                   }
               };
-            
+            return await enabled.Task;
         }
 
 

@@ -149,11 +149,11 @@ namespace ASR_023B_SDK
                 return;
             }
             
-            if (currentDeviceMac != "" && chatSocket != null && chatSocket.Information.RemoteServiceName == currentRemoteServiceName)
+            if (currentDeviceMac != "" && chatSocket != null && currentDeviceMac == deviceId)
             {
                 return;
             }
-            else if(currentDeviceMac != "" && chatSocket != null && chatSocket.Information.RemoteServiceName != currentRemoteServiceName)
+            else if(currentDeviceMac != "" && chatSocket != null && currentDeviceMac != deviceId)
             {
                 //如果连接过其他的设备，先断开原来的连接，再换连接
                 DisconnectDevice();
@@ -168,13 +168,25 @@ namespace ASR_023B_SDK
                 //通过BT-SPP端口，获取BluetoothDevice对象实例                
                 Windows.Devices.Bluetooth.BluetoothDevice.FromIdAsync(deviceId).Completed = async (asyncInfo, asyncStatus) =>
                 {
-                    if (asyncStatus == AsyncStatus.Completed)
+                    if (asyncStatus == AsyncStatus.Completed && asyncInfo.GetResults() != null)
                     {
                         //获取当前的设备实例对象，并赋值给CurrentDevice
                         CurrentDevice = asyncInfo.GetResults();
                         CurrentDeviceName = CurrentDevice.Name;
 
-                        RfcommDeviceServicesResult rfcommServices = await ((Windows.Devices.Bluetooth.BluetoothDevice)CurrentDevice).GetRfcommServicesAsync(BluetoothCacheMode.Uncached);
+                        RfcommDeviceServicesResult rfcommServices;
+                        try
+                        {
+                            rfcommServices = await ((Windows.Devices.Bluetooth.BluetoothDevice)CurrentDevice).GetRfcommServicesAsync(BluetoothCacheMode.Uncached);
+                        }
+                        catch (Exception e)
+                        {
+                            isConnecting = false;
+                            currentDeviceMac = "";
+                            Log.Error($"SPP: GetRfcommServicesAsync error: {e.Message}({CurrentDeviceName})");
+                            whenDeviceIsConnected?.Invoke(false);
+                            return;
+                        }
 
                         //连接已知的蓝牙SPP端口UUID，SPP使用的端口
                         if (rfcommServices.Services.Count > 0)
@@ -237,6 +249,12 @@ namespace ASR_023B_SDK
                             Log.Info($"SPP: GetRfcommServicesAsync count = 0({CurrentDeviceName})");
                             whenDeviceIsConnected?.Invoke(false);
                         }
+                    }
+                    else
+                    {
+                        isConnecting = false;
+                        currentDeviceMac = "";
+                        whenDeviceIsConnected?.Invoke(false);
                     }
                 };
 
