@@ -226,8 +226,7 @@ namespace ASR_023B_SDK
             {
                 isConnecting = false;
                 CurrentDeviceMAC = "";
-                string msg = "BLE: No device found" + e.ToString();
-                Log.Error(msg);
+                Log.Error("BLE: No device found" + e.ToString());
 
                 if (whenDeviceIsConnected != null)
                 {
@@ -319,8 +318,7 @@ namespace ASR_023B_SDK
                         {
                             isConnecting = false;
                             CurrentDeviceMAC = "";
-                            string dd = "BLE: Services count = 0(" + CurrentDeviceName + ")";
-                            Log.Info(dd);
+                            Log.Info("BLE: Services count = 0(" + CurrentDeviceName + ")");
                             if (whenDeviceIsConnected != null)
                             {
                                 whenDeviceIsConnected(false);
@@ -331,8 +329,7 @@ namespace ASR_023B_SDK
                     {
                         isConnecting = false;
                         CurrentDeviceMAC = "";
-                        string dg = "BLE: No service found(" + CurrentDeviceName + ")";
-                        Log.Error(dg);
+                        Log.Error("BLE: No service found(" + CurrentDeviceName + ")");
                         if (whenDeviceIsConnected != null)
                         {
                             whenDeviceIsConnected(false);
@@ -357,7 +354,6 @@ namespace ASR_023B_SDK
 
         private async Task GetCurrentWriteCharacteristic()
         {
-            string msg = "";
             Guid guid = new Guid(WriteCharacteristicGuid);
             CurrentService.GetCharacteristicsForUuidAsync(guid).Completed = async (asyncInfo, asyncStatus) =>
             {
@@ -394,7 +390,6 @@ namespace ASR_023B_SDK
 
         private async Task GetCurrentReadCharacteristic()
         {
-            string msg = "";
             Guid guid = new Guid(ReadCharacteristicGuid);
             CurrentService.GetCharacteristicsForUuidAsync(guid).Completed = async (asyncInfo, asyncStatus) =>
             {

@@ -177,7 +177,7 @@ namespace ASR_023B_SDK
                         RfcommDeviceServicesResult rfcommServices;
                         try
                         {
-                            rfcommServices = await ((Windows.Devices.Bluetooth.BluetoothDevice)CurrentDevice).GetRfcommServicesAsync(BluetoothCacheMode.Uncached);
+                            rfcommServices = await CurrentDevice.GetRfcommServicesAsync(BluetoothCacheMode.Uncached);
                         }
                         catch (Exception e)
                         {
@@ -263,8 +263,7 @@ namespace ASR_023B_SDK
             {
                 isConnecting = false;
                 currentDeviceMac = "";
-                string msg = "SPP: No device found" + e.ToString();
-                Log.Error(msg);
+                Log.Error("SPP: No device found" + e.ToString());
                 whenDeviceIsConnected?.Invoke(false);
             }
         }
