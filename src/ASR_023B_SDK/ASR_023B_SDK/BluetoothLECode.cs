@@ -304,10 +304,10 @@ namespace ASR_023B_SDK
                 {
                     try
                     {
-                        GattDeviceServicesResult devices = asyncInfo.GetResults();
-                        if (devices.Services.Count > 0)
+                        GattDeviceServicesResult result = asyncInfo.GetResults();
+                        if (result.Services.Count > 0)
                         {
-                            CurrentService = devices.Services[0];
+                            CurrentService = result.Services[0];
                             if (CurrentService != null)
                             {
                                 asyncLock = true;

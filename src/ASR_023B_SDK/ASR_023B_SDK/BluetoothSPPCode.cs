@@ -291,12 +291,12 @@ namespace ASR_023B_SDK
                     return;
                 }
 
-                byte[] str = new byte[len];
-                chatReader.ReadBytes(str);
+                byte[] data = new byte[len];
+                chatReader.ReadBytes(data);
                 
                 //Count the zero bytes in the received chunk
                 int zeroCount = 0;
-                foreach (byte one in str)
+                foreach (byte one in data)
                 {
                     if(one == 0x00)
                     {
@@ -304,14 +304,14 @@ namespace ASR_023B_SDK
                     }
                 }
                 
-                if (zeroCount == str.Length)
+                if (zeroCount == data.Length)
                 {
                     //All data is zero, Continue to keep receiving
                     ReceiveDataLoop(chatReader);
                 }
                 else
                 {
-                    whenReceiveData?.Invoke(str);
+                    whenReceiveData?.Invoke(data);
 
                     //Get Next Data Tag
                     ReceiveDataLoop(chatReader);
